@@ -4,8 +4,6 @@ using System.Management;
 using System.Threading;
 using System.Diagnostics;
 
-using Obrotro.Services.Deployment.Common;
-using Obrotro.Services.Diagnostics.Common;
 using Obrotro.Services.Deployment.Model.Logging;
 using Obrotro.LogSourceModule;
 

@@ -470,6 +470,7 @@ namespace ElteRio.ClientOS
         {
             foreach (var p in psObject.Properties)
             {
+                Log.TraceMsg($"  {p.Name}: {p.Value}");
             }
 
         }

@@ -142,7 +142,7 @@ namespace ElteRio.PowerShell
         /// another call. Errors are returned through errorMsg, while exceptions from Invoke
         /// propagate.
         /// </summary>
-        public virtual System.Collections.ObjectModel.Collection<PSObject> ExecutePSScript(string script, out string errorMsg, bool formatString = false, bool reqCsv = false)
+        public virtual System.Collections.ObjectModel.Collection<PSObject> ExecutePSScript(string script, out string errorMsg, bool cleanOutput = false, bool reqCsv = false)
         {
             lock (this.Powershell)
             {
@@ -157,7 +157,7 @@ namespace ElteRio.PowerShell
                     this.Powershell.AddCommand("ConvertTo-Csv");
                     this.Powershell.AddParameter("NoTypeInformation");
                 }
-                if(formatString)
+                if(cleanOutput)
                     this.Powershell.AddCommand("Out-String");
 
                 Collection<PSObject> result = this.Powershell.Invoke();

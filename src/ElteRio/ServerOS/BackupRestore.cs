@@ -140,8 +140,8 @@ namespace ElteRio.ServerOS
         }
 
         /// <summary>
-        /// The script prints bare times, but only lines containing "Backup time" are kept, so this
-        /// returns null unless the output carries that label.
+        /// The script prints the times of the sets on the system drive, oldest first, so this
+        /// returns the newest backup time, or null when there is none.
         /// </summary>
         public DateTime? GetBackUpTime()
         {
@@ -172,9 +172,9 @@ namespace ElteRio.ServerOS
 
             foreach (PSObject pso in objs)
             {
-                if (pso != null && pso.ToString().Contains("Backup time"))
+                if (pso != null)
                 {
-                    existingdate = pso.ToString().Replace("Backup time:","");
+                    existingdate = pso.ToString();
                 }
             }
             if (!string.IsNullOrEmpty(existingdate))

@@ -1,6 +1,5 @@
 using Obrotro.Services.Deployment.Model.Logging;
 using ElteRio.PowerShell;
-using ElteRio.WPF;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,6 +112,7 @@ namespace ElteRio.ServerOS
                 var props = properties.Split(',');
                 foreach (var item in props)
                 {
+                    Log.TraceMsg($"  {item}:[{mobj.GetPropertyValue(item)}]");
                 }
             }
             catch (Exception)

@@ -5,8 +5,6 @@ using System.Collections.ObjectModel;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Management;
-using Obrotro.Services.Deployment.Common;
-using Obrotro.Services.Diagnostics.Common;
 using Obrotro.Services.Deployment.Model.Logging;
 
 using ElteRio.ServerOS;
@@ -79,7 +77,7 @@ namespace ElteRio.ServerOS
                 var result = retValues?.FirstOrDefault();
                 if (result != null)
                 {
-                    string isInstalled = result.GetPropertyValue("Installed");
+                    string isInstalled = result.GetEnumValue("Installed");
                     Log.TraceMsg("Windows-Server-Backup:[" + isInstalled + "]");
 
                     if (!string.IsNullOrEmpty(isInstalled) &&
@@ -112,6 +110,7 @@ namespace ElteRio.ServerOS
             {
                 foreach (var psitem in result.Properties)
                 {
+                    Log.TraceMsg($"  {psitem.Name}: {psitem.Value}");
                 }
             }
 
@@ -133,6 +132,7 @@ namespace ElteRio.ServerOS
             {
                 foreach (var psitem in result.Properties)
                 {
+                    Log.TraceMsg($"  {psitem.Name}: {psitem.Value}");
                 }
             }
 
