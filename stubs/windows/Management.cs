@@ -110,13 +110,16 @@ namespace System.Management
         /// </summary>
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, object options)
         {
-            GetMethodParameters(methodName);
-            string state = (string)GetPropertyValue("State");
-            string startMode = (string)inParameters["StartMode"] == "Automatic" ? "Auto" : (string)inParameters["StartMode"];
-            var outParams = new ManagementBaseObject();
-            outParams["ReturnValue"] = new[] { "Boot", "System", "Auto", "Manual", "Disabled" }.Contains(startMode) ? 0u : 21u;
-            if ((uint)outParams["ReturnValue"] == 0)
+            GetMethodParameters(methodName); // throws for a method that is not stood in for
+            string state = (string)GetPropertyValue("State"); // throws for a missing service
+            string startMode = (string)inParameters["StartMode"];
+            if (startMode == "Automatic")
+                startMode = "Auto";
+            bool valid = new[] { "Boot", "System", "Auto", "Manual", "Disabled" }.Contains(startMode);
+            if (valid)
                 Machine.WriteService(_key, startMode, state);
+            var outParams = new ManagementBaseObject();
+            outParams["ReturnValue"] = valid ? 0u : 21u;
             return outParams;
         }
     }
