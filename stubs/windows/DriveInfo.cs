@@ -22,9 +22,10 @@ namespace System.IO
                 .Select(line => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
                 .Where(fields => fields.Length == 4).ToArray();
 
-        private string[] Fields =>
-            Lines().FirstOrDefault(fields => fields[0].Equals(_letter + ":", StringComparison.OrdinalIgnoreCase))
-            ?? throw new DriveNotFoundException($"Could not find the drive '{Name}'.");
+        private string[] Find() =>
+            Lines().FirstOrDefault(fields => fields[0].Equals(_letter + ":", StringComparison.OrdinalIgnoreCase));
+
+        private string[] Fields => Find() ?? throw new DriveNotFoundException($"Could not find the drive '{Name}'.");
 
         public string Name => _letter + ":\\";
 
@@ -39,6 +40,6 @@ namespace System.IO
         /// <summary>
         /// A drive with no size, such as an empty optical drive, is not ready.
         /// </summary>
-        public bool IsReady => GetDrives().Any(d => d._letter == _letter) && TotalSize > 0;
+        public bool IsReady => Find() is string[] fields && long.Parse(fields[2]) > 0;
     }
 }
