@@ -36,8 +36,8 @@ namespace System.Management
     }
 
     /// <summary>
-    /// Bound on first use, as WMI does: an instance that does not exist throws ManagementException
-    /// when a property is read or a method invoked.
+    /// Bound on first use and kept from then on, as WMI does: an instance that does not exist
+    /// throws ManagementException when a property is read or a method invoked.
     /// </summary>
     public class ManagementObject : ManagementBaseObject
     {
@@ -58,7 +58,13 @@ namespace System.Management
 
         public override object GetPropertyValue(string propertyName)
         {
-            Properties.Clear();
+            if (Properties.Count == 0)
+                Bind();
+            return base.GetPropertyValue(propertyName);
+        }
+
+        private void Bind()
+        {
             switch (_className)
             {
                 case "Win32_Service":
@@ -86,7 +92,6 @@ namespace System.Management
                 default:
                     throw new ManagementException("Not found");
             }
-            return base.GetPropertyValue(propertyName);
         }
 
         private static string ReadFirstLine(string file) => File.Exists(file) ? File.ReadLines(file).FirstOrDefault()?.Trim() : null;
