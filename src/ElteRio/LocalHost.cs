@@ -54,8 +54,8 @@ namespace ElteRio
         private static object GetManagementObjectbyQuery(string query, string param, string scope = null)
         {
             object result = null;
-            ManagementObjectSearcher objSearch = string.IsNullOrEmpty(scope) ? new ManagementObjectSearcher(query) : new ManagementObjectSearcher(scope, query);
-            ManagementObjectCollection objCollection = objSearch.Get();
+            using ManagementObjectSearcher objSearch = string.IsNullOrEmpty(scope) ? new ManagementObjectSearcher(query) : new ManagementObjectSearcher(scope, query);
+            using ManagementObjectCollection objCollection = objSearch.Get();
 
             foreach (ManagementObject queryObj in objCollection)
             {
@@ -154,7 +154,7 @@ namespace ElteRio
         {
             try
             {
-                Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
+                using Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
                 if (rk == null)
                     return "";
                 return (string)rk.GetValue(key);
@@ -174,7 +174,7 @@ namespace ElteRio
                 {
                     // Prefixes "Microsoft " unless already present and appends the service-pack
                     // string when one is set.
-                    return (ProductName.StartsWith("Microsoft") ? "" : "Microsoft ") + ProductName + (CSDVersion != "" ? " " + CSDVersion : "");
+                    return (ProductName.StartsWith("Microsoft") ? "" : "Microsoft ") + ProductName + (!string.IsNullOrEmpty(CSDVersion) ? " " + CSDVersion : "");
                 }
                 return "";
             }

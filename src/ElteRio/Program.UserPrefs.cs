@@ -118,11 +118,14 @@ namespace ElteRio
 
             // -log will contain at least 3 chars
             if (arg.Length < 3)
-                throw new Exception(string.Format("CmdLineBadLogValue:'" + arg + "'"));
+                throw new Exception(string.Format("CmdLineBadLogValue:'{0}'", arg));
 
-            // can't be an empty or a switch-only string
+            // can't be an empty or a switch-only string; a switch is left for the parser to read next
             if (arg.StartsWith("-", StringComparison.Ordinal) || arg.StartsWith("/", StringComparison.Ordinal))
-                throw new Exception(string.Format("CmdLineUnexpectedValue:'" + arg + "'"));
+            {
+                index--;
+                throw new Exception(string.Format("CmdLineUnexpectedValue:'{0}'", arg));
+            }
 
             // chop off last char if it's a sequence trailing a backslash '\"'
             if ((1 < arg.Length) && ('"' == arg[arg.Length - 1]))
@@ -138,7 +141,7 @@ namespace ElteRio
                 while ((1 == arg.Length) || (arg[arg.Length - 1] != theQuote))
                 {
                     if (!MoreArgumentsExist())
-                        throw new Exception(string.Format("CmdLineCannotParseValue:" + arg));
+                        throw new Exception(string.Format("CmdLineCannotParseValue:{0}", arg));
 
                     arg = arg + " " + args[index++];
                 }
@@ -261,8 +264,9 @@ namespace ElteRio
                     Log.Init(Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]));
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine("cannot parse the arguments or start the log:" + e);
             }
 
 

@@ -301,7 +301,7 @@ namespace ElteRio
 
 		private static void RestoreSavedSystemSettings()
 		{
-			var excution_Policy = "set-executionpolicy " + _savedExecutionPolicy;
+			var excution_Policy = "set-executionpolicy -scope process " + _savedExecutionPolicy;
 			var ps = PowerShell.PowerShellHost.Create();
 			ps.ExecutePSCommand(excution_Policy);
 			ps.Dispose();

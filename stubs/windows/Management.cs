@@ -145,7 +145,7 @@ namespace System.Management
     /// <summary>
     /// Named only by an unused method of LocalHost; WMI queries are not stood in for.
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string queryString)
         {
@@ -156,9 +156,16 @@ namespace System.Management
         }
 
         public ManagementObjectCollection Get() => throw new NotSupportedException("WMI queries are not stood in for");
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 }

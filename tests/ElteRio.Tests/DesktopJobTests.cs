@@ -111,7 +111,7 @@ namespace ElteRio.Tests
         }
 
         [Fact]
-        public void LogWritesTheRunToTheFolderAndRefusesAShortValue()
+        public void LogWritesTheRunToTheFolderAndRefusesAShortValueOrASwitch()
         {
             using var machine = new StubMachine();
             Assert.Equal(0, machine.Run("-log", "logs", "-status"));
@@ -120,6 +120,11 @@ namespace ElteRio.Tests
             Assert.Equal(0, machine.Run("-log", "ab", "-status"));
             Assert.Contains("cannot parse -log path parameter", machine.Output);
             Assert.Contains("done(0)", machine.Output);
+
+            // A switch after -log is refused as its value and still done.
+            Assert.Equal(0, machine.Run("-log", "-status"));
+            Assert.Contains("cannot parse -log path parameter", machine.Output);
+            Assert.Contains("Desktop SystemRestore: [Disabled]", machine.Output);
         }
 
         [Fact]

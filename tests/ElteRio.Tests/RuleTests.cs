@@ -90,6 +90,8 @@ namespace ElteRio.Tests
             stuck.Run("-backup");
             Assert.Contains("done(3010)", stuck.Output);
             Assert.False(HasRestorePoints(stuck));
+            // The services stopped for the restart are started again, though one of them failed.
+            Assert.Equal("Auto Running", stuck.Read("services/Winmgmt"));
         }
 
         [Fact]
@@ -136,6 +138,44 @@ namespace ElteRio.Tests
             machine.Run("-startsvc");
             // sc exits with Windows's 1060, of which this host keeps the low 8 bits.
             Assert.Contains($"done({1060 & 0xFF})", machine.Output);
+
+            // A later service that starts does not hide the failure.
+            machine.Write("services/swprv", "Manual Stopped");
+            machine.Delete("services/VSS");
+            machine.Run("-startsvc");
+            Assert.Contains($"done({1060 & 0xFF})", machine.Output);
+        }
+    }
+}
+
+namespace ElteRio.Tests
+{
+    /// <summary>
+    /// The log's settings in ElteRio.dll.config beside the program. Every run reads that file, so
+    /// these cases run alone.
+    /// </summary>
+    [CollectionDefinition(nameof(LogSettingsTests), DisableParallelization = true)]
+    [Collection(nameof(LogSettingsTests))]
+    public class LogSettingsTests
+    {
+        [Fact]
+        public void ABareLogFileNameIsWrittenAndLinesNameTheirCaller()
+        {
+            string config = Path.Combine(Stubs, "../src/ElteRio/bin/Debug/net10.0/ElteRio.dll.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"LogFileName\" value=\"bare.log\" />" +
+                "<add key=\"LogLocation\" value=\"1\" /></appSettings></configuration>");
+            try
+            {
+                using var machine = new StubMachine();
+                Assert.Equal(0, machine.Run("-status"));
+                Assert.Contains("done(0)", machine.Read("bare.log"));
+                Assert.Contains("LocalHost.cs", machine.Output);
+                Assert.DoesNotContain("Obrotro.LogModule", machine.Output);
+            }
+            finally
+            {
+                File.Delete(config);
+            }
         }
     }
 }

@@ -16,7 +16,7 @@ namespace ElteRio.Tests
         internal const string PolicyKey = "registry/HKEY_LOCAL_MACHINE/SOFTWARE/Policies/Microsoft/Windows NT/SystemRestore";
         internal const string On = "dword:00000001";
 
-        private static readonly string Stubs = FindStubs();
+        internal static readonly string Stubs = FindStubs();
 
         internal string Folder { get; } = Path.Combine(Path.GetTempPath(), "elterio-" + Guid.NewGuid().ToString("N"));
 

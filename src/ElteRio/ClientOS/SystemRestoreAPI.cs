@@ -29,7 +29,7 @@ namespace ElteRio.ClientOS
         public SystemRestoreAPI()
         {
             _posh = PowerShellHost.Create();
-            bool ret = _posh.ExecutePSCommand("set-executionpolicy unrestricted");
+            bool ret = _posh.ExecutePSCommand("set-executionpolicy -scope process unrestricted");
             Log.TraceMsg(string.Format("set-executionpolicy unrestricted: {0}", ret));
         }
 

@@ -36,7 +36,7 @@ namespace ElteRio.PowerShell
                 {
                     if (_instance != null) return _instance;
                     _instance = PowerShellHost.Create();
-                    bool retval = _instance.ExecutePSCommand("set-executionpolicy unrestricted");
+                    bool retval = _instance.ExecutePSCommand("set-executionpolicy -scope process unrestricted");
                     Obrotro.LogSourceModule.Log.TraceMsg($" set-executionpolicy unrestricted: {retval}");
                     return _instance;
                 }
@@ -56,7 +56,8 @@ namespace ElteRio.PowerShell
                 try
                 {
                     // Only the presence of the key is checked; no version is examined.
-                    isInstalled = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell") != null;
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell"))
+                        isInstalled = key != null;
                 }
                 catch (NullReferenceException ex)
                 {
@@ -193,7 +194,7 @@ namespace ElteRio.PowerShell
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Error executing PS Script: " + script, ex);
+                Console.WriteLine("Error executing PS Script: {0}\n{1}", script, ex);
                 success = false;
             }
 

@@ -17,7 +17,7 @@ namespace ElteRio.ServerOS
         public BackupRestore()
         {
             _posh = PowerShellHost.Create();
-            bool ret = _posh.ExecutePSCommand("set-executionpolicy unrestricted");
+            bool ret = _posh.ExecutePSCommand("set-executionpolicy -scope process unrestricted");
             Log.TraceMsg($"set-executionpolicy unrestricted: {ret}");
             ret = _posh.ExecutePSCommand("Import-Module servermanager");
             Log.TraceMsg($"Import-Module servermanager: {ret}");

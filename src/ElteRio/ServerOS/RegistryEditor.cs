@@ -6,15 +6,15 @@ namespace ElteRio.ServerOS
     {
         /// <summary>
         /// Sets AllowSSBToAnyVolume=1, creating the SystemStateBackup key if needed. Needs write
-        /// access to HKLM. If the wbengine key is absent, subKey is null and this throws.
+        /// access to HKLM. If the wbengine key is absent, wbengine is null and this throws.
         /// </summary>
         public static void EnableAllVolmeBackup()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\wbengine\SystemStateBackup", true);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\wbengine\SystemStateBackup", true);
             if (key == null)
             {
-                RegistryKey subKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\wbengine", true);
-                subKey = subKey.CreateSubKey("SystemStateBackup");
+                using RegistryKey wbengine = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\wbengine", true);
+                using RegistryKey subKey = wbengine.CreateSubKey("SystemStateBackup");
                 subKey.SetValue("AllowSSBToAnyVolume", 1, RegistryValueKind.DWord);
                 return;
             }

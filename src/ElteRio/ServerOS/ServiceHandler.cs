@@ -150,12 +150,15 @@ namespace ElteRio.ServerOS
         public static uint StartServices(string svcList = defaultDependencyServices)
         {
             if (string.IsNullOrEmpty(svcList)) return 0;
-            uint retval = (uint)DeploymentWmiResult.Error;
+            uint retval = (uint)DeploymentWmiResult.Success;
             Log.TraceMsg("> starting dependent services: " + svcList);
             var svcArr = svcList.Split(',');
             foreach (var item in svcArr)
             {
-                retval = ServiceHandler.StartService(item);
+                // The first failure is kept, so a later service that starts does not hide it.
+                uint code = ServiceHandler.StartService(item);
+                if (retval == (uint)DeploymentWmiResult.Success)
+                    retval = code;
                 var state = GetServiceProperty(item, "State");
                 Log.TraceMsg("service " + item + ":[" + state + "]");
             }
@@ -163,26 +166,29 @@ namespace ElteRio.ServerOS
         }
 
         /// <summary>
-        /// Sets each listed service to Automatic without starting it, and reports only the last
-        /// ChangeStartMode result.
+        /// Sets each listed service to Automatic without starting it, and reports the first failed
+        /// ChangeStartMode result, or 0.
         /// </summary>
         public static uint EnableServices(string svcList = defaultDependencyServices)
         {
             if (string.IsNullOrEmpty(svcList)) return 0;
-            uint retval = (uint)DeploymentWmiResult.Error;
+            uint retval = (uint)DeploymentWmiResult.Success;
             try
             {
                 Log.TraceMsg("> enabling dependent services: " + svcList);
                 var svcArr = svcList.Split(',');
                 foreach (var item in svcArr)
                 {
-                    retval = ServiceHandler.SetServiceStartMode(item, "Automatic");
+                    uint code = ServiceHandler.SetServiceStartMode(item, "Automatic");
+                    if (retval == (uint)DeploymentWmiResult.Success)
+                        retval = code;
                 }
             }
             catch (Exception ex)
             {
                 Log.TraceErr("could not enable all services: " + ex.Message);
                 Log.TraceException(ex);
+                retval = (uint)DeploymentWmiResult.Error;
             }
             return retval;
         }
@@ -316,48 +322,50 @@ namespace ElteRio.ServerOS
         {
             // A null dictionary throws here; an empty one means there is nothing to restart.
             if (listOfBadVssWriters.Count == 0) return true;
+            // A failure is kept and the rest still run, so no service is left stopped.
+            bool restarted = true;
 
             if (!ServiceHandler.CoreStopService("EventSystem"))
-                return false;
+                restarted = false;
 
             if (!ServiceHandler.CoreStopService("CryptSvc"))
-                return false;
+                restarted = false;
 
             if (!ServiceHandler.CoreStopService("Winmgmt"))
-                return false;
+                restarted = false;
 
             if (!ServiceHandler.CoreStopService("VSS"))
-                return false;
+                restarted = false;
 
             foreach (var writer in listOfBadVssWriters)
             {
                 if (!ServiceHandler.CoreStopService(writer.Value))
                 {
-                    return false;
+                    restarted = false;
                 }
             }
 
             if (!ServiceHandler.CoreStartService("EventSystem"))
-                return false;
+                restarted = false;
 
             if (!ServiceHandler.CoreStartService("CryptSvc"))
-                return false;
+                restarted = false;
 
             if (!ServiceHandler.CoreStartService("Winmgmt"))
-                return false;
+                restarted = false;
 
             if (!ServiceHandler.CoreStartService("VSS"))
-                return false;
+                restarted = false;
 
             foreach (var writer in listOfBadVssWriters)
             {
                 if (!ServiceHandler.CoreStartService(writer.Value))
                 {
-                    return false;
+                    restarted = false;
                 }
             }
 
-            return true;
+            return restarted;
         }
     }
 }

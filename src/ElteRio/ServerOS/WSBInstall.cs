@@ -26,7 +26,7 @@ namespace ElteRio.ServerOS
             // would then throw NullReferenceException.
             _posh = PowerShellHost.Create();
 
-            bool retval = _posh.ExecutePSCommand("set-executionpolicy unrestricted");
+            bool retval = _posh.ExecutePSCommand("set-executionpolicy -scope process unrestricted");
             Log.TraceMsg($"SetExecutionPolicyInstall: {retval}");
 
             // The ServerManager module supplies Get-, Install- and Uninstall-WindowsFeature, which

@@ -40,19 +40,23 @@ namespace Obrotro.LogSourceModule
 
 		/// <summary>
 		/// Only one fixed sink is kept: the previous one is removed from the sink list before the
-		/// new value is added.
+		/// new value, unless null, is added.
 		/// </summary>
 		public static ILogSink FixedLogSink
 		{
 			get { return fixedLogSink; }
 			set
 			{
-				if (fixedLogSink != null)
+				lock (lockObject)
 				{
-					sinks.Remove(fixedLogSink);
+					if (fixedLogSink != null)
+					{
+						sinks.Remove(fixedLogSink);
+					}
+					fixedLogSink = value;
+					if (fixedLogSink != null)
+						sinks.Add(fixedLogSink);
 				}
-				fixedLogSink = value;
-				sinks.Add(fixedLogSink);
 			}
 		}
 
@@ -282,7 +286,7 @@ namespace Obrotro.LogSourceModule
 		{
 			// Before Init the base module is still null. Queued messages get the base module at
 			// flush time anyway.
-			TraceEntryExit(baseSourceModule, traceMessage, args);
+			Trace(baseSourceModule, TraceEntryExitProc, traceMessage, args);
 		}
 
 		public static void TraceEntryExit(LogSourceModule source, string traceMessage, params object[] args)
@@ -292,7 +296,7 @@ namespace Obrotro.LogSourceModule
 
 		public static void TraceMsg(string traceMessage, params object[] args)
 		{
-			TraceMsg(baseSourceModule, traceMessage, args);
+			Trace(baseSourceModule, TraceMsgProc, traceMessage, args);
 		}
 
 		public static void TraceMsg(LogSourceModule source, string traceMessage, params object[] args)
@@ -302,7 +306,7 @@ namespace Obrotro.LogSourceModule
 
 		public static void TraceErr(string traceMessage, params object[] args)
 		{
-			TraceErr(baseSourceModule, traceMessage, args);
+			Trace(baseSourceModule, TraceErrProc, traceMessage, args);
 		}
 
 		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "<Pending>")]
@@ -311,27 +315,31 @@ namespace Obrotro.LogSourceModule
 		public static void TraceException(Exception e)
 		{
 			// Exceptions raised before Init are queued and written out by FlushPendingLogMessages.
-			if (Initialized)
+			// Locked as Trace is, so Init cannot flush the queue between the check and the add.
+			lock (lockObject)
 			{
-				foreach (var logSink in sinks)
+				if (Initialized)
 				{
-					try
+					foreach (var logSink in sinks)
 					{
-						logSink.TraceException(e, baseSourceModule);
-					}
-					catch (Exception)
-					{
+						try
+						{
+							logSink.TraceException(e, baseSourceModule);
+						}
+						catch (Exception)
+						{
+						}
 					}
 				}
-			}
-			else
-			{
-				_pendingLogMessages.Add(
-					new LogMessage
-					{
-						IsException = true,
-						Exception = e
-					});
+				else
+				{
+					_pendingLogMessages.Add(
+						new LogMessage
+						{
+							IsException = true,
+							Exception = e
+						});
+				}
 			}
 		}
 

@@ -123,7 +123,9 @@ namespace Obrotro.LogSourceModule
 						if (folder == null)
 							throw new Exception(String.Format("Path not found:{0}", fileName));
 
-						Directory.CreateDirectory(folder);
+						// A bare file name has an empty folder: the current one, which exists.
+						if (folder.Length > 0)
+							Directory.CreateDirectory(folder);
 						theFile = File.CreateText(fileName);
 					}
 
