@@ -170,7 +170,7 @@ namespace ElteRio.Tests
                 Assert.Equal(0, machine.Run("-status"));
                 Assert.Contains("done(0)", machine.Read("bare.log"));
                 Assert.Contains("LocalHost.cs", machine.Output);
-                Assert.DoesNotContain("Obrotro.LogModule", machine.Output);
+                Assert.DoesNotContain("Log.cs", machine.Output);
             }
             finally
             {
