@@ -86,7 +86,7 @@ namespace ElteRio
             try
             {
                 ManagementObject moSystemInfo = new ManagementObject("ROOT\\CIMV2:Win32_ComputerSystem.Name='" + Environment.MachineName + "'");
-                var sysRam = LocalHost.sysRam = (ulong)moSystemInfo.GetPropertyValue("TotalPhysicalMemory");
+                sysRam = (ulong)moSystemInfo.GetPropertyValue("TotalPhysicalMemory");
                 var numProcessors = (uint)moSystemInfo.GetPropertyValue("NumberOfProcessors");
                 var numLogicalProcessors = (uint)moSystemInfo.GetPropertyValue("NumberOfLogicalProcessors");
                 var hyperVisorPresent = (Boolean)moSystemInfo.GetPropertyValue("HypervisorPresent");
@@ -96,15 +96,15 @@ namespace ElteRio
                 // Only the processor with DeviceID CPU0 is read. On multi-socket machines the
                 // logged speed and name come from that one only.
                 ManagementObject moProcessorInfo = new ManagementObject("Win32_Processor.DeviceID='CPU0'");
-                var speed = cpuSpeed = (uint)moProcessorInfo["MaxClockSpeed"];
-                var name = cpuName = (string)moProcessorInfo.GetPropertyValue("Name");
+                cpuSpeed = (uint)moProcessorInfo["MaxClockSpeed"];
+                cpuName = (string)moProcessorInfo.GetPropertyValue("Name");
                 var caption = (string)moProcessorInfo.GetPropertyValue("Caption");
                 var description = (string)moProcessorInfo.GetPropertyValue("Description");
 
                 // Integer division truncates, so 17,179,869,184 bytes logs as 16.0, and a fraction
                 // of a GB is never shown.
-                Log.TraceMsg($"  System:`{sysCaption}` [{sysModel}] RAM:{sysRam / 1024 / 1024 / 1024:N1}(Gb) #CPUs:{numProcessors} @{speed / 1000d:N2}GHz");
-                Log.TraceMsg($" {numLogicalProcessors,2} CPUs:({name}) [{caption}]");
+                Log.TraceMsg($"  System:`{sysCaption}` [{sysModel}] RAM:{sysRam / 1024 / 1024 / 1024:N1}(Gb) #CPUs:{numProcessors} @{cpuSpeed / 1000d:N2}GHz");
+                Log.TraceMsg($" {numLogicalProcessors,2} CPUs:({cpuName}) [{caption}]");
                 Log.TraceMsg($" SystemRestore GPO:  SR-Disabled:{SystemRestoreGPODisabled}");
                 Log.TraceMsg($" SystemRestore RPSessionInterval:{SystemRestoreRPSessionInterval}");
             }
@@ -226,7 +226,6 @@ namespace ElteRio
                     if (!string.IsNullOrEmpty(error))
                     {
                         Log.TraceErr("Get-MpComputerStatus:" + error);
-                        return result;
                     }
                     return result;
                 }

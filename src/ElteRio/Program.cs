@@ -270,9 +270,8 @@ namespace ElteRio
 		private static void SaveSystemSettings()
 		{
 			var ps = PowerShell.PowerShellHost.Create();
-			var exitCode = "";
 			_savedExecutionPolicy =
-				ps.ExecutePSScript("Get-Executionpolicy ", out exitCode, false, false)[0].ToString();
+				ps.ExecutePSScript("Get-Executionpolicy ", out _, false, false)[0].ToString();
 			ps.Dispose();
 			Log.TraceMsg("Get-Executionpolicy Saving: " + _savedExecutionPolicy);
 

@@ -125,7 +125,7 @@ namespace ElteRio
                 {
                     // Reading this property performs the enable. Its value is unused, and the
                     // state is confirmed by re-reading SystemRestoreEnabled.
-                    var x = RestoreManager.EnableSystemRestore;
+                    _ = RestoreManager.EnableSystemRestore;
                     if (RestoreManager.SystemRestoreEnabled)
                     {
                         Log.TraceMsg("Desktop SystemRestore: *Enabled");
@@ -141,11 +141,11 @@ namespace ElteRio
      
             if (startServices)
             {
-                result = (uint)ServerOS.ServiceHandler.StartServices("vss,swprv");
+                result = ServerOS.ServiceHandler.StartServices("vss,swprv");
             }
             else
             {
-                result = (uint)ServerOS.ServiceHandler.EnableServices("vss,swprv");
+                result = ServerOS.ServiceHandler.EnableServices("vss,swprv");
                 Log.TraceMsg($"EnableServices: result={result}");
             }
             return result;

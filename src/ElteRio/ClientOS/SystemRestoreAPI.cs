@@ -312,8 +312,8 @@ namespace ElteRio.ClientOS
                     // Example:  State: [8] Failed
                     var curWriterState = psWriter.ToString().Split(new char[] { ']' })[1].Trim();
                     // "Unstable" contains "Stable", so it is checked separately to count as bad.
-                    if ((!curWriterState.ToString().Contains("Stable")) ||
-                        (curWriterState.ToString().Contains("Unstable")))
+                    if ((!curWriterState.Contains("Stable")) ||
+                        (curWriterState.Contains("Unstable")))
                     {
                         if (!string.IsNullOrEmpty(currentWriter))
                         {
@@ -349,7 +349,7 @@ namespace ElteRio.ClientOS
                     // Only the text between the first and second colon is kept, so an error
                     // message that itself contains a colon is cut short.
                     var curStatus = psWriter.ToString().Split(new char[] { ':' })[1].Trim();
-                    if ((!curStatus.ToString().Contains("No error"))
+                    if ((!curStatus.Contains("No error"))
                         && (!string.IsNullOrEmpty(currentWriter)))
                     {
                         Log.TraceMsg("SystemRestore CheckWriters writer:'" + currentWriter + "' has an Error '" + curStatus + "'.");

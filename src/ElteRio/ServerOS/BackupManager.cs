@@ -39,14 +39,14 @@ namespace ElteRio.ServerOS
             if(string.IsNullOrEmpty(WSB_state))
             {
                 Log.TraceErr("Cannot get Windows-Server-Backup state!, attempting to install...");
-                return (uint)install.InstallWSB();
+                return install.InstallWSB();
             }
             // These comparisons are case sensitive, unlike the OrdinalIgnoreCase check in
             // RunManager.
             if (WSB_state.Equals("Available"))
             {
                 Log.TraceMsg("Installing Windows-Server-Backup ...");
-                return (uint)install.InstallWSB();
+                return install.InstallWSB();
             }
             if (WSB_state.Equals("Installed"))
             {
@@ -110,12 +110,12 @@ namespace ElteRio.ServerOS
             var code = CheckWindowsDefenderVersion();
             if (code != (uint)ExitCode.Success)
             {
-                return (uint)code;
+                return code;
             }
             code = EnableWSBFeature();
             if (code == (uint)ExitCode.Success)
             {
-                code = (uint)ServiceHandler.StartServices("vss,swprv");
+                code = ServiceHandler.StartServices("vss,swprv");
                 if (code != (uint)ExitCode.Success)
                 {
                     Log.TraceMsg($"[warning:{code}] could not start all dependent services.");
@@ -162,7 +162,7 @@ namespace ElteRio.ServerOS
         {
             if(install.IsInstalled == true)
             {
-                var result = (uint)install.UninstallWSB();
+                var result = install.UninstallWSB();
                 Log.TraceMsg($"Unistalling server backup feature: {result}");
                 return result;
             }

@@ -47,7 +47,7 @@ namespace ElteRio.ServerOS
                 Log.TraceErr($"invalid system drive: [{sysDrive}]");
                 return 8;
             }
-            var resultObjs = _posh.ExecutePSScript($@"wbadmin start systemstatebackup -backupTarget:{sysDrive} -quiet", out string error, cleanOutput: false, false);
+            _posh.ExecutePSScript($@"wbadmin start systemstatebackup -backupTarget:{sysDrive} -quiet", out string error, cleanOutput: false, false);
             if (!string.IsNullOrEmpty(error))
             {
                 Log.TraceErr($"wbadmin start systemstatebackup -backupTarget:{sysDrive} -quiet: {error}");
@@ -65,7 +65,7 @@ namespace ElteRio.ServerOS
                 return 8;
             }
             string restoreCommand = $"wbadmin start systemstaterecovery -version:{version} -quiet";
-            var resultObjs = _posh.ExecutePSScript(restoreCommand, out string error, cleanOutput: false, false);
+            _posh.ExecutePSScript(restoreCommand, out string error, cleanOutput: false, false);
             if (!string.IsNullOrEmpty(error))
             {
                 Log.TraceErr($"error on:{restoreCommand}\n " + error);
@@ -84,7 +84,7 @@ namespace ElteRio.ServerOS
                 return 8;
             }
             var deleteCommand = $"wbadmin delete systemstatebackup -version:{version} -backupTarget:{sysDrive} -quiet";
-            var resultObjs = _posh.ExecutePSScript(deleteCommand, out string error, cleanOutput: false, false);
+            _posh.ExecutePSScript(deleteCommand, out string error, cleanOutput: false, false);
             
 
             if (!string.IsNullOrEmpty(error))

@@ -28,7 +28,6 @@ namespace ElteRio.ServerOS
         internal static uint SetServiceStartMode(string serviceName, string startMode)
         {
             string machine = System.Environment.MachineName;
-            uint verboseLevel = Log.VerboseLevel;
             try
             {
                 // Operating against the CIM_Service with start mode
@@ -46,7 +45,7 @@ namespace ElteRio.ServerOS
                 {
                     // Taken only when the method returned an out-parameters object; otherwise
                     // retValue stays 0.
-                    retValue = (uint)result?.GetPropertyValue("ReturnValue");
+                    retValue = (uint)result.GetPropertyValue("ReturnValue");
                 }
 
                 return retValue;
@@ -89,7 +88,6 @@ namespace ElteRio.ServerOS
                 // here.
                 var value = obj == null ? default(T) : (T)obj.GetPropertyValue(propertyName);
                 DumpObjectProperties(obj);
-                uint verboseLevel = Log.VerboseLevel;
                 return value;
             }
             catch (ManagementException ex)
