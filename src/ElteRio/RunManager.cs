@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using Obrotro.LogSourceModule;
+using Obrotro.Services.Deployment.Model.Logging;
 using ElteRio.ClientOS;
 using ElteRio.ServerOS;
 
@@ -107,7 +108,7 @@ namespace ElteRio
         internal static uint EnableSystemBackupRestore(ref SystemRestoreFlags srFlags, bool startServices = false)
         {
             Log.TraceEntryExit($"> enabling system backup/restore feature and services for: {LocalHost.OSType} OS...");
-            uint result = 8;
+            uint result = (uint)DeploymentWmiResult.Error;
             if (srFlags == SystemRestoreFlags.Unknown)
             {
                 srFlags = GetSystemBackupStatus();

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using Obrotro.LogSourceModule;
+using Obrotro.Services.Deployment.Model.Logging;
 using ElteRio.PowerShell;
 
 namespace ElteRio.ClientOS
@@ -132,7 +133,7 @@ namespace ElteRio.ClientOS
             if (!string.IsNullOrEmpty(errorMessage))
             {
                 Log.TraceErr("run powershell: "+ strCheckpointComputer + ", error: " + errorMessage);
-                return 8u;
+                return (uint)DeploymentWmiResult.Error;
             }
 
             // Success is judged by looking the point up, not by the command output, since a
@@ -183,7 +184,7 @@ namespace ElteRio.ClientOS
             {
                 Log.TraceMsg(msg);
             }
-            return 8u;
+            return (uint)DeploymentWmiResult.Error;
         }
 
         /// <summary>
@@ -209,7 +210,7 @@ namespace ElteRio.ClientOS
                 if (res != 0)
                 {
                     Log.TraceErr($"DeleteSystemRestorePoint: {restoreReason}, SequenceNumber: {sequenceNumber} error, return: {res}");
-                    return 8u;
+                    return (uint)DeploymentWmiResult.Error;
                 }
             }
 
@@ -397,7 +398,7 @@ namespace ElteRio.ClientOS
             {
                 Log.TraceErr("error on: " + strRestoreComputer);
                 Log.TraceErr(errorMessage ?? "");
-                return 8u;
+                return (uint)DeploymentWmiResult.Error;
             }
 
             return 0u; //Sucessful

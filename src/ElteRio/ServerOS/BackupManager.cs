@@ -1,4 +1,5 @@
 using Obrotro.LogSourceModule;
+using Obrotro.Services.Deployment.Model.Logging;
 using System;
 
 using System.Threading;
@@ -78,7 +79,7 @@ namespace ElteRio.ServerOS
             }
 
             Log.TraceMsg("BackupCheck: no valid backups found...");
-            return 0x00000008;
+            return (uint)DeploymentWmiResult.Error;
         }
 
         public static uint CheckWindowsDefenderVersion()
@@ -91,7 +92,7 @@ namespace ElteRio.ServerOS
                 if (!string.IsNullOrEmpty(LocalHost.AmComputerVersion) && (new Version(LocalHost.AmComputerVersion) < new Version(AntimalwareVersionA)))
                 {
                     Log.TraceErr("error: required MS-Defender version is [" + AntimalwareVersionA + "] - current version:" + LocalHost.AmComputerVersion + ".");
-                    return 1001;
+                    return (uint)WindowsServerBackupErrorCode.WindowsDefenderAntivirusVersionError;
                 }
             }
             catch (Exception e)

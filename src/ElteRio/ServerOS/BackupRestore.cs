@@ -1,4 +1,5 @@
 using Obrotro.LogSourceModule;
+using Obrotro.Services.Deployment.Model.Logging;
 using ElteRio.PowerShell;
 using System;
 using System.Management.Automation;
@@ -45,13 +46,13 @@ namespace ElteRio.ServerOS
             if (!IsSafeArgument(sysDrive))
             {
                 Log.TraceErr($"invalid system drive: [{sysDrive}]");
-                return 8;
+                return (uint)DeploymentWmiResult.Error;
             }
             _posh.ExecutePSScript($@"wbadmin start systemstatebackup -backupTarget:{sysDrive} -quiet", out string error, cleanOutput: false, false);
             if (!string.IsNullOrEmpty(error))
             {
                 Log.TraceErr($"wbadmin start systemstatebackup -backupTarget:{sysDrive} -quiet: {error}");
-                return 8;
+                return (uint)DeploymentWmiResult.Error;
             }
 
             return (uint)ExitCode.Success;
@@ -62,14 +63,14 @@ namespace ElteRio.ServerOS
             if (!IsSafeArgument(version))
             {
                 Log.TraceErr($"invalid backup version: [{version}]");
-                return 8;
+                return (uint)DeploymentWmiResult.Error;
             }
             string restoreCommand = $"wbadmin start systemstaterecovery -version:{version} -quiet";
             _posh.ExecutePSScript(restoreCommand, out string error, cleanOutput: false, false);
             if (!string.IsNullOrEmpty(error))
             {
                 Log.TraceErr($"error on:{restoreCommand}\n " + error);
-                return 8;
+                return (uint)DeploymentWmiResult.Error;
             }
             return (uint)ExitCode.Success;
         }
@@ -81,7 +82,7 @@ namespace ElteRio.ServerOS
             if (!IsSafeArgument(version) || !IsSafeArgument(sysDrive))
             {
                 Log.TraceErr($"invalid backup version or system drive: [{version}] [{sysDrive}]");
-                return 8;
+                return (uint)DeploymentWmiResult.Error;
             }
             var deleteCommand = $"wbadmin delete systemstatebackup -version:{version} -backupTarget:{sysDrive} -quiet";
             _posh.ExecutePSScript(deleteCommand, out string error, cleanOutput: false, false);
@@ -91,7 +92,7 @@ namespace ElteRio.ServerOS
             {
                 Log.TraceErr($"error on: {deleteCommand}");
                 Log.TraceErr($"{error}");
-                return 8;
+                return (uint)DeploymentWmiResult.Error;
             }
 
             return (uint)ExitCode.Success;
