@@ -181,7 +181,7 @@ namespace ElteRio
                     // Unknown switches match no case and are ignored.
                     switch (GetNextArgumentAsSwitch())
                     {
-                        case "log":
+                        case Arguments.OptLog:
                             UserPrefs.Log = true;
                             try
                             {
@@ -200,57 +200,57 @@ namespace ElteRio
                             break;
 
                         // backup
-                        case "backup":
-                            UserPrefs.Action = "backup";
+                        case Arguments.CmdBackup:
+                            UserPrefs.Action = Arguments.CmdBackup;
                             break;
 
                         // delete
-                        case "delete":
-                            UserPrefs.Action = "delete";
+                        case Arguments.CmdDelete:
+                            UserPrefs.Action = Arguments.CmdDelete;
                             break;
 
                         // restore
-                        case "restore":
-                            UserPrefs.Action = "restore";
+                        case Arguments.CmdRestore:
+                            UserPrefs.Action = Arguments.CmdRestore;
                             break;
 
                         // enable
-                        case "enable":
+                        case Arguments.CmdEnable:
                             UserPrefs.CmdEnable = true;
                             break;
 
                         // startsvc
-                        case "startsvc":
+                        case Arguments.CmdStartSvc:
                             UserPrefs.CmdStartSvc = true;
                             break;
 
                         // status
-                        case "status":
+                        case Arguments.CmdStatus:
                             UserPrefs.CmdStatus = true;
                             break;
 
                         // restorepointcheck
-                        case "restorepointcheck":
+                        case Arguments.CmdRestorePointCheck:
                             UserPrefs.CmdRestorePointCheck = true;
                             break;
 
                         // force
-                        case "force":
+                        case Arguments.OptForce:
                             UserPrefs.Force = true;
                             break;
 
                         // verbose
-                        case "verbose":
+                        case Arguments.Verbose:
                             Log.VerboseLevel = 5;
                             break;
 
                         // quiet
-                        case "quiet":
+                        case Arguments.Quiet:
                             Log.VerboseLevel = 0;
                             break;
 
                         // Precheck flag
-                        case "precheckonly":
+                        case Arguments.PrecheckOnly:
                             UserPrefs.PrecheckOnly = true;
                             break;
 

@@ -192,7 +192,7 @@ namespace ElteRio
 				// check for a 'Back up' (eg snap shoot) command
 				switch (UserPrefs.Action)
 				{
-					case "backup":
+					case Arguments.CmdBackup:
 						Log.TraceMsg("> processing '" + UserPrefs.Action + "' for: " + osType + " OS...");
 						if (osType.Equals("Server"))
 						{
@@ -204,7 +204,7 @@ namespace ElteRio
 						}
 						break;
 
-					case "restore":
+					case Arguments.CmdRestore:
 						Log.TraceMsg("> processing '" + UserPrefs.Action + "' for: " + osType + " OS...");
 						if (osType.Equals("Server"))
 						{
@@ -216,7 +216,7 @@ namespace ElteRio
 						}
 						break;
 
-					case "delete":
+					case Arguments.CmdDelete:
 						Log.TraceMsg("> processing '" + UserPrefs.Action + "' for: " + osType + " OS...");
 						if (osType.Equals("Server"))
 						{
@@ -229,7 +229,7 @@ namespace ElteRio
 						break;
 
 					// Accepted, but it leaves result unchanged.
-					case "force":
+					case Arguments.OptForce:
 						Log.TraceMsg($"> '{UserPrefs.Action}' not yet implemented...");
 						break;
 
