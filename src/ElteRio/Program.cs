@@ -20,8 +20,8 @@ namespace ElteRio
 			uint result = 0;
 
 			// look at the command line args
-			var Args = new ArgumentParser(args);
-			Args.ParseArguments();
+			var argumentParser = new ArgumentParser(args);
+			argumentParser.ParseArguments();
 			string osType = LocalHost.OSType;
 			LocalHost.LogSystemInfo();  // dump some information on the host we are installing on. 
 			// Runs before any early return. That is why every return path below calls
@@ -300,9 +300,9 @@ namespace ElteRio
 
 		private static void RestoreSavedSystemSettings()
 		{
-			var excution_Policy = "set-executionpolicy -scope process " + _savedExecutionPolicy;
+			var executionPolicyCommand = "set-executionpolicy -scope process " + _savedExecutionPolicy;
 			var ps = PowerShell.PowerShellHost.Create();
-			ps.ExecutePSCommand(excution_Policy);
+			ps.ExecutePSCommand(executionPolicyCommand);
 			ps.Dispose();
 			Log.TraceMsg("Restored execution policy of: '" + _savedExecutionPolicy + "'.");
 

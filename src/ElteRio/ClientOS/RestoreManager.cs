@@ -75,7 +75,7 @@ namespace ElteRio.ClientOS
 
             try
             {
-                if (!ServiceHandler.RetartVssWriterServices(listOfFailedVssWriters))
+                if (!ServiceHandler.RestartVssWriterServices(listOfFailedVssWriters))
                 {
                     Log.TraceErr("Unable to recover failed VSS Writers so requesting a reboot.");
                     return false;

@@ -84,20 +84,20 @@ namespace ElteRio.ServerOS
 
         public static uint CheckWindowsDefenderVersion()
         {
-            string AntimalwareVersionA = "4.18.2105.5"; // https://support.microsoft.com/en-us/topic/kb5007651-update-for-microsoft-defender-antivirus-antimalware-platform-november-16-2021-97e4fd56-8b90-4a53-b486-485845713598
+            string requiredAntimalwareVersion = "4.18.2105.5"; // https://support.microsoft.com/en-us/topic/kb5007651-update-for-microsoft-defender-antivirus-antimalware-platform-november-16-2021-97e4fd56-8b90-4a53-b486-485845713598
             try
             {
                 // Versions below 4.18.2105.5 return 1001. An empty version skips the check, and a
                 // version string that will not parse is logged and treated as success.
-                if (!string.IsNullOrEmpty(LocalHost.AmComputerVersion) && (new Version(LocalHost.AmComputerVersion) < new Version(AntimalwareVersionA)))
+                if (!string.IsNullOrEmpty(LocalHost.AmComputerVersion) && (new Version(LocalHost.AmComputerVersion) < new Version(requiredAntimalwareVersion)))
                 {
-                    Log.TraceErr("error: required MS-Defender version is [" + AntimalwareVersionA + "] - current version:" + LocalHost.AmComputerVersion + ".");
+                    Log.TraceErr("error: required MS-Defender version is [" + requiredAntimalwareVersion + "] - current version:" + LocalHost.AmComputerVersion + ".");
                     return (uint)WindowsServerBackupErrorCode.WindowsDefenderAntivirusVersionError;
                 }
             }
             catch (Exception e)
             {
-                Log.TraceMsg("warning: compare '" + LocalHost.AmComputerVersion + "' to " + AntimalwareVersionA + " failed, " + e.Message + ".");
+                Log.TraceMsg("warning: compare '" + LocalHost.AmComputerVersion + "' to " + requiredAntimalwareVersion + " failed, " + e.Message + ".");
                 return 0;
             }
             return (uint)ExitCode.Success;

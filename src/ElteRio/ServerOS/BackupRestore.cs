@@ -41,7 +41,7 @@ namespace ElteRio.ServerOS
         {
             // Sets AllowSSBToAnyVolume first, which the command below needs because its target is
             // the system volume.
-            RegistryEditor.EnableAllVolmeBackup();
+            RegistryEditor.EnableAllVolumeBackup();
             string sysDrive = System.Environment.ExpandEnvironmentVariables(@"%SystemDrive%");
             if (!IsSafeArgument(sysDrive))
             {
@@ -59,7 +59,7 @@ namespace ElteRio.ServerOS
         }
         public uint Restore(string version)
         {
-            RegistryEditor.EnableAllVolmeBackup();
+            RegistryEditor.EnableAllVolumeBackup();
             if (!IsSafeArgument(version))
             {
                 Log.TraceErr($"invalid backup version: [{version}]");
@@ -77,7 +77,7 @@ namespace ElteRio.ServerOS
 
         public uint Delete(string version)
         {
-            RegistryEditor.EnableAllVolmeBackup();
+            RegistryEditor.EnableAllVolumeBackup();
             string sysDrive = Environment.ExpandEnvironmentVariables(@"%SystemDrive%");
             if (!IsSafeArgument(version) || !IsSafeArgument(sysDrive))
             {

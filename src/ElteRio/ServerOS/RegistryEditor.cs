@@ -8,7 +8,7 @@ namespace ElteRio.ServerOS
         /// Sets AllowSSBToAnyVolume=1, creating the SystemStateBackup key if needed. Needs write
         /// access to HKLM. If the wbengine key is absent, wbengine is null and this throws.
         /// </summary>
-        public static void EnableAllVolmeBackup()
+        public static void EnableAllVolumeBackup()
         {
             using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\wbengine\SystemStateBackup", true);
             if (key == null)

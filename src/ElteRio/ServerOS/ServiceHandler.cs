@@ -316,7 +316,7 @@ namespace ElteRio.ServerOS
         /// <summary>
         /// Cleanly restart all failed vss writers in unstable state
         /// </summary>
-        public static bool RetartVssWriterServices(Dictionary<string, string> listOfBadVssWriters)
+        public static bool RestartVssWriterServices(Dictionary<string, string> listOfBadVssWriters)
         {
             // A null dictionary throws here; an empty one means there is nothing to restart.
             if (listOfBadVssWriters.Count == 0) return true;
